@@ -43,6 +43,8 @@ namespace ZALVERO.ATE.UartConnection
             Port.DataBits = (int)dataBits;
             Port.Handshake = handshake;
             Port.ReadTimeout = timeout;
+            // Disconnect cancels the previous source, so each connect needs a fresh one.
+            CancellationSource = new CancellationTokenSource();
             Port.Open();
 
             // Short pause after opening before starting the read loop.
