@@ -59,6 +59,9 @@ namespace ZALVERO.ATE.UartConnection
                 }
                 catch (IOException)
                 {
+                    // A read error on an open port means the device is gone; closing ends the
+                    // loop and shows it through IsConnected.
+                    Disconnect();
                 }
                 catch (Exception e)
                 {

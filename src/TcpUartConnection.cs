@@ -90,6 +90,8 @@ namespace ZALVERO.ATE.UartConnection
             // never replaced.
             if (Client == null || !Client.Connected)
             {
+                // A client left from a failed attempt or a dropped link is released first.
+                Client?.Dispose();
                 Client = new TcpClient();
                 // A fresh token source is needed because Disconnect disposes the previous one and
                 // sets it to null.
@@ -183,6 +185,9 @@ namespace ZALVERO.ATE.UartConnection
                 }
                 else
                 {
+                    // Zero bytes means the device closed its end; closing the client ends the
+                    // loop and IsConnected turns false.
+                    Client.Close();
                     await Task.Delay(100, CancellationSource.Token);
                 }
             }

@@ -85,13 +85,20 @@ namespace ZALVERO.ATE.UartConnection
             {
                 using (var watcher = new ManagementEventWatcher(scope, query))
                 {
-                    // Every USB controller event triggers a full device scan; the async void
-                    // handler leaves any exception unobserved.
+                    // Every USB controller event triggers a full device scan; a scan that fails
+                    // is traced and the wait goes on, as the async void handler cannot throw.
                     var handler = new EventArrivedEventHandler(async (s, e) =>
                     {
-                        if(await CheckDeviceConnection<TUsbConnection>(usbSerial))
+                        try
                         {
-                            tcs.TrySetResult(true);
+                            if(await CheckDeviceConnection<TUsbConnection>(usbSerial))
+                            {
+                                tcs.TrySetResult(true);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Trace.WriteLine("WMI Error: " + ex.Message);
                         }
                     });
 

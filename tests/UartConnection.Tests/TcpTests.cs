@@ -73,6 +73,19 @@ namespace ZALVERO.ATE.UartConnection.Tests
 
             meter.Disconnect();
             Assert.False(meter.IsConnected);
+
+            // The device closing its end is seen as a disconnect, after which a connect succeeds.
+            accepted = listener.AcceptTcpClientAsync();
+            Assert.True(await meter.Connect("localhost", Port));
+            (await accepted).Close();
+            for (var i = 0; i < 30 && meter.IsConnected; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.False(meter.IsConnected);
+            accepted = listener.AcceptTcpClientAsync();
+            Assert.True(await meter.Connect("localhost", Port));
+            (await accepted).Dispose();
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace ZALVERO.ATE.UartConnection.Tests
         /// <summary>
         /// Writes a sysfs-style device folder, complete before it appears under its name.
         /// </summary>
-        void AddDevice(string name, string vendor, string serial, string product, bool located = true)
+        void AddDevice(string name, string vendor, string serial, string product, bool located = true, string busnum = "1")
         {
             var temp = Path.Combine(folder, "." + name);
             Directory.CreateDirectory(temp);
@@ -38,7 +38,7 @@ namespace ZALVERO.ATE.UartConnection.Tests
             File.WriteAllText(Path.Combine(temp, "product"), product + "\n");
             if (located)
             {
-                File.WriteAllText(Path.Combine(temp, "busnum"), "1\n");
+                File.WriteAllText(Path.Combine(temp, "busnum"), busnum + "\n");
                 File.WriteAllText(Path.Combine(temp, "devnum"), "7\n");
             }
             Directory.Move(temp, Path.Combine(folder, name));
@@ -81,7 +81,11 @@ namespace ZALVERO.ATE.UartConnection.Tests
             AddDevice("1-1", "0403", "FT123", "Meter");
             Assert.True(await wait);
 
-            Assert.False(await UsbDeviceDetection.WaitForWmiConnection<Adapter>("FT999", 1500));
+            var missing = UsbDeviceDetection.WaitForWmiConnection<Adapter>("FT999", 1500);
+            await Task.Delay(300);
+            // A device that cannot be listed is passed over rather than ending the process.
+            AddDevice("1-2", "0403", "FT456", "Meter", busnum: "usb1");
+            Assert.False(await missing);
         }
     }
 }
