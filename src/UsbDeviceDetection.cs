@@ -23,9 +23,7 @@ namespace ZALVERO.ATE.UartConnection
 
             var device = list.FirstOrDefault(u => u.SerialNumber == usbSerial);
 
-            // The non-short-circuit & still evaluates both sides, but both are plain bools, so the
-            // result is the same as &&.
-            if (device == null & acceptDescriptions)
+            if (device == null && acceptDescriptions)
             {
                 device = list.Where(d => descriptions.Contains(d.Description) && d.LocationId != 0).FirstOrDefault();
             }
