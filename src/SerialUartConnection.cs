@@ -74,9 +74,8 @@ namespace ZALVERO.ATE.UartConnection
         {
             if (IsConnected)
             {
-                var t = Port.BaseStream.WriteAsync(data, 0, data.Length, CancellationSource.Token);
-                await t;
-                return t.IsCompleted;
+                await Port.BaseStream.WriteAsync(data, 0, data.Length, CancellationSource.Token);
+                return true;
             }
             return false;
         }

@@ -97,16 +97,11 @@ namespace ZALVERO.ATE.UartConnection
                 // sets it to null.
                 CancellationSource = new CancellationTokenSource();
 
-                var connectTask = Client.ConnectAsync(meterEndPoint.Address, meterEndPoint.Port);
+                await Client.ConnectAsync(meterEndPoint.Address, meterEndPoint.Port);
 
-                await connectTask;
-
-                if (connectTask.IsCompleted)
-                {
-                    // The listen task runs in the background for the life of the connection.
-                    var listenTask = ListenAsync();
-                    return true;
-                }
+                // The listen task runs in the background for the life of the connection.
+                _ = ListenAsync();
+                return true;
             }
 
             return false;
@@ -146,9 +141,8 @@ namespace ZALVERO.ATE.UartConnection
             // returning false.
             if (Client.Connected)
             {
-                var t =Client.GetStream().WriteAsync(data, 0, data.Length, CancellationSource.Token);
-                await t;
-                return t.IsCompleted;
+                await Client.GetStream().WriteAsync(data, 0, data.Length, CancellationSource.Token);
+                return true;
             }
             return false;
         }
