@@ -10,14 +10,11 @@ namespace ZALVERO.ATE.UartConnection
     using System.Threading.Tasks;
 
     /// <summary>
-    /// Used for UART connections made over TCP/IP
+    /// Used for UART connections made over TCP/IP. Every received chunk raises both DataReceived
+    /// and MessageReceived, so one instance serves both request helpers.
     /// </summary>
     public abstract class TcpUartConnection : IDisposable, IMessageRequest, IDataRequest
     {
-        /// <summary>
-        /// Serial-style connection over a TCP socket. Every received chunk raises both DataReceived
-        /// and MessageReceived, so one instance serves both request helpers.
-        /// </summary>
         private bool disposedValue = false;
 
         protected abstract Task<bool> VerifyDeviceConnection();
